@@ -235,37 +235,37 @@ namespace SLComikeTagGen
 
         private void cbHall_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-
+            tbHall.Text = ((HallOption)cbHall.SelectedItem).Name;
         }
 
         private void tbxDate_TextChanged(object sender, TextChangedEventArgs e)
         {
-
+            tbDate.Text = tbxDate.Text;
         }
 
         private void tbxLocation_TextChanged(object sender, TextChangedEventArgs e)
         {
-
+            tbLocation.Text = tbxLocation.Text;
         }
 
         private void tbxCircleName_TextChanged(object sender, TextChangedEventArgs e)
         {
-
+            tbCircleName.Text = tbxCircleName.Text;
         }
 
         private void tbxOwnerName_TextChanged(object sender, TextChangedEventArgs e)
         {
-
+            tbOwnerName.Text = tbxOwnerName.Text;
         }
 
         private void btnCalendar_Click(object sender, RoutedEventArgs e)
         {
-
+            dpcDate.IsDropDownOpen = true;
         }
 
         private void dpcDate_SelectedDateChanged(object sender, SelectionChangedEventArgs e)
         {
-
+            tbxDate.Text = dpcDate.Text;
         }
 
         private void btnChooseColor_Click(object sender, RoutedEventArgs e)
