@@ -94,10 +94,10 @@ namespace SLComikeTagGen
             saveFileDialog.Filter = "JPG Files|*.jpg";
 
             // read json data source in.
-            JsonArray ja1 = (JsonArray)System.Json.JsonValue.Load(new StringReader(HallOptionsJson));
+            JsonArray hallJsonArray = (JsonArray)System.Json.JsonValue.Load(new StringReader(HallOptionsJson));
             List<HallOption> cbxHallSource = new List<HallOption>();
 
-            foreach (JsonValue jsonValue in ja1)
+            foreach (JsonValue jsonValue in hallJsonArray)
             {
                 cbxHallSource.Add(new HallOption((string)jsonValue["id"], (string)jsonValue["Name"]));
             }
@@ -172,16 +172,16 @@ namespace SLComikeTagGen
             };
             var image = new FluxJpeg.Core.Image(model, result);
 
-            var result2 = new System.IO.MemoryStream();
-            var encoder = new JpegEncoder(image, quality, result2);
+            var jpegStream = new System.IO.MemoryStream();
+            var encoder = new JpegEncoder(image, quality, jpegStream);
             encoder.Encode();
 
             // The encoder leaves the stream at its end; rewind before reading it back.
-            result2.Seek(0, System.IO.SeekOrigin.Begin);
+            jpegStream.Seek(0, System.IO.SeekOrigin.Begin);
 
-            byte[] jpegArray = new byte[result2.Length];
+            byte[] jpegArray = new byte[jpegStream.Length];
             // The length is cast to int, so an encoded image must stay under 2 GB.
-            result2.Read(jpegArray, 0, (int)result2.Length);
+            jpegStream.Read(jpegArray, 0, (int)jpegStream.Length);
 
             return jpegArray;
         }
