@@ -53,7 +53,7 @@ namespace SLComikeTagGen
 
                 // Eval needs the host page to allow script access; any failure is swallowed so
                 // reporting can never raise a second exception.
-                System.Windows.Browser.HtmlPage.Window.Eval("throw new Error(\"Unhandled Error in Silverlight Application " + errorMsg + "\");");
+                HtmlPage.Window.Eval("throw new Error(\"Unhandled Error in Silverlight Application " + errorMsg + "\");");
             }
             catch (Exception)
             {

@@ -94,7 +94,7 @@ namespace SLComikeTagGen
             saveFileDialog.Filter = "JPG Files|*.jpg";
 
             // read json data source in.
-            JsonArray hallJsonArray = (JsonArray)System.Json.JsonValue.Load(new StringReader(HallOptionsJson));
+            JsonArray hallJsonArray = (JsonArray)JsonValue.Load(new StringReader(HallOptionsJson));
             List<HallOption> cbxHallSource = new List<HallOption>();
 
             foreach (JsonValue jsonValue in hallJsonArray)
@@ -172,12 +172,12 @@ namespace SLComikeTagGen
             };
             var image = new FluxJpeg.Core.Image(model, result);
 
-            var jpegStream = new System.IO.MemoryStream();
+            var jpegStream = new MemoryStream();
             var encoder = new JpegEncoder(image, quality, jpegStream);
             encoder.Encode();
 
             // The encoder leaves the stream at its end; rewind before reading it back.
-            jpegStream.Seek(0, System.IO.SeekOrigin.Begin);
+            jpegStream.Seek(0, SeekOrigin.Begin);
 
             byte[] jpegArray = new byte[jpegStream.Length];
             // The length is cast to int, so an encoded image must stay under 2 GB.
