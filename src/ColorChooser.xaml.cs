@@ -14,7 +14,7 @@ namespace SLComikeTagGen
         public Color SelectedColor { get; set; }
         private MainPage mainPage { get; set; }
 
-        // Contructor
+        // Constructor
         public ColorChooser(MainPage mainPage)
         {
             InitializeComponent();

@@ -50,7 +50,7 @@ namespace SLComikeTagGen
         }
         #endregion
 
-        #region "JSON Sting constant as data source"
+        #region "JSON String constant as data source"
         /// <summary>
         /// Keys and values use single quotes and unquoted names; this text depends on System.Json
         /// accepting that relaxed syntax when it loads.
@@ -138,7 +138,7 @@ namespace SLComikeTagGen
             }
         }
 
-        // Simply function to convert Siverlight BitmapSource to an Encoded JPEG byte[].
+        // Simple function to convert a Silverlight BitmapSource to an Encoded JPEG byte[].
         private byte[] CreateImageAsJpeg(WriteableBitmap bitmap, int quality)
         {
             int width = bitmap.PixelWidth;
